@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using AGD.Modding;
-using Core.GameDesignData;
 
 namespace LanlaVex
 {
