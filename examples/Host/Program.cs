@@ -44,7 +44,7 @@ namespace Host
                 Console.WriteLine("> " + line);
                 string[] words = Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
                 try { Run(words[0], words.Skip(1).ToArray()); }
-                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
+                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is IOException)
                 {
                     Console.WriteLine("bad command: " + line + " (" + e.Message + ")");
                 }
