@@ -188,6 +188,11 @@ namespace DisputeLib
         /// the match is won) and on to loading the next map.</summary>
         public void EndRound(bool won)
         {
+            if (StateMachine.CurrentState != DisputeRoundState.Playing)
+            {
+                Debug.LogWarning("game: no round is being played (" + StateMachine.CurrentState + ")");
+                return;
+            }
             HasWon.Value = won;
             ModEvents.Game.RaiseRoundEnd(new RoundEvent());
             if (!won) { StateMachine.ChangeState(DisputeRoundState.Lobby); }

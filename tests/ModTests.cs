@@ -85,6 +85,7 @@ namespace LanlaVex.Tests
                 m.Round();
                 Assert.False(VoteServer.Open);
                 ModOptions.Set("LanlaVex", "enabled", "true");
+                Engine.Frame();
 
                 Reflect.Set(m.Dm, "_overrideLevel", "scene2b");
                 m.Round();

@@ -89,11 +89,13 @@ namespace Host
 
         private static void Join(int id, string name, string steamId, string avatar)
         {
+            if (avatar != null)
+            {
+                // Steam hands out RGBA with the top row first, as a PNG stores it.
+                StbImageSharp.ImageResult img = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(avatar), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                SteamFriends.AddAvatar(ulong.Parse(steamId), (uint)img.Width, (uint)img.Height, img.Data);
+            }
             _session.Join(id, name, steamId);
-            if (avatar == null) { return; }
-            // Steam hands out RGBA with the top row first, as a PNG stores it.
-            StbImageSharp.ImageResult img = StbImageSharp.ImageResult.FromMemory(File.ReadAllBytes(avatar), StbImageSharp.ColorComponents.RedGreenBlueAlpha);
-            SteamFriends.AddAvatar(ulong.Parse(steamId), (uint)img.Width, (uint)img.Height, img.Data);
         }
 
         private static void Heard(string message, byte[] data)
