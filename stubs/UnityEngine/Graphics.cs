@@ -55,16 +55,13 @@ namespace UnityEngine
         {
             using (MemoryStream png = new MemoryStream())
             {
-                new StbImageWriteSharp.ImageWriter().WritePng(Rows(true), width, height,
+                new StbImageWriteSharp.ImageWriter().WritePng(TopDownRows(), width, height,
                     StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, png);
                 return png.ToArray();
             }
         }
 
         public void LoadRawTextureData(byte[] data) { LoadRows(data, false); }
-
-        /// <summary>RGBA bytes, row 0 at the bottom.</summary>
-        public byte[] GetRawTextureData() { return Rows(false); }
 
         public Color[] GetPixels() { return Pixels.Select(p => (Color)p).ToArray(); }
         public void SetPixels(Color[] colors) { Pixels = colors.Select(c => (Color32)c).ToArray(); }
@@ -98,12 +95,12 @@ namespace UnityEngine
             }
         }
 
-        private byte[] Rows(bool topDown)
+        private byte[] TopDownRows()
         {
             byte[] data = new byte[width * height * 4];
             for (int y = 0; y < height; y++)
             {
-                int row = topDown ? height - 1 - y : y;
+                int row = height - 1 - y;
                 for (int x = 0; x < width; x++)
                 {
                     Color32 p = Pixels[y * width + x];

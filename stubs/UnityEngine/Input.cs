@@ -38,7 +38,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class Keyboard
     {
-        public static Keyboard current { get; set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
 
         public ButtonControl digit1Key { get; } = new ButtonControl();
         public ButtonControl digit2Key { get; } = new ButtonControl();
@@ -52,7 +52,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class Mouse
     {
-        public static Mouse current { get; set; } = new Mouse();
+        public static Mouse current { get; } = new Mouse();
 
         public Vector2Control position { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
@@ -60,7 +60,7 @@ namespace UnityEngine.InputSystem
 
     public sealed class Gamepad
     {
-        public static Gamepad current { get; set; } = new Gamepad();
+        public static Gamepad current { get; } = new Gamepad();
 
         public DpadControl dpad { get; } = new DpadControl();
     }

@@ -52,8 +52,6 @@ namespace UnityEngine
             float d = Distance(current, target);
             return d <= maxDistanceDelta || d == 0f ? target : current + (target - current) / d * maxDistanceDelta;
         }
-
-        public override string ToString() { return $"({x:0.00}, {y:0.00})"; }
     }
 
     public struct Vector3
@@ -67,12 +65,9 @@ namespace UnityEngine
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
-        public static Vector3 operator -(Vector3 a, Vector3 b) { return new Vector3(a.x - b.x, a.y - b.y, a.z - b.z); }
         public static Vector3 operator *(Vector3 a, float d) { return new Vector3(a.x * d, a.y * d, a.z * d); }
 
         public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
-
-        public override string ToString() { return $"({x:0.00}, {y:0.00}, {z:0.00})"; }
     }
 
     public struct Color
