@@ -2,6 +2,8 @@
 // client 0), loads the mod as the game's mod loader does, runs frames at 30 a second and takes
 // typed commands, one a line, from standard input. The commands are listed in README.md.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -13,6 +15,7 @@ using Steamworks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace Host
 {
@@ -69,7 +72,7 @@ namespace Host
                 case "pad": Press(Pad(a[0])); break;
                 case "click": Click(int.Parse(a[0])); break;
                 case "vote": Vote(int.Parse(a[0]), int.Parse(a[1])); break;
-                case "wait": Engine.Run(float.Parse(a[0], System.Globalization.CultureInfo.InvariantCulture)); break;
+                case "wait": Engine.Run(float.Parse(a[0], CultureInfo.InvariantCulture)); break;
                 case "screen": Screen(); break;
                 default: Console.WriteLine("unknown command: " + command); break;
             }
@@ -114,15 +117,15 @@ namespace Host
             _net.Receive(new ModPlayer(id), "vote", w => { w.WriteInt(_serial); w.WriteInt(choice); });
         }
 
-        private static UnityEngine.InputSystem.Controls.ButtonControl Key(int n)
+        private static ButtonControl Key(int n)
         {
             Keyboard k = Keyboard.current;
             return new[] { k.digit1Key, k.digit2Key, k.digit3Key, k.digit4Key }[n - 1];
         }
 
-        private static UnityEngine.InputSystem.Controls.ButtonControl Pad(string direction)
+        private static ButtonControl Pad(string direction)
         {
-            var d = Gamepad.current.dpad;
+            DpadControl d = Gamepad.current.dpad;
             switch (direction)
             {
                 case "left": return d.left;
@@ -133,7 +136,7 @@ namespace Host
             }
         }
 
-        private static void Press(UnityEngine.InputSystem.Controls.ButtonControl button)
+        private static void Press(ButtonControl button)
         {
             button.Press();
             Engine.Frame();
@@ -167,7 +170,7 @@ namespace Host
             }
         }
 
-        private static string Join(System.Collections.Generic.IEnumerable<TextMeshProUGUI> texts)
+        private static string Join(IEnumerable<TextMeshProUGUI> texts)
         {
             return string.Join(" | ", texts.Select(t => Regex.Replace(t.text, "<[^>]*>", "").Trim()).Where(s => s.Length > 0));
         }
