@@ -141,6 +141,9 @@ public sealed class KitTests : IDisposable
         square.SetPixels32(new[] { new Color32(255, 0, 0, 255), new Color32(9, 9, 9, 64) });
         // SavePng makes the missing folder.
         Art.SavePng(square, Kit.Asset("kit/square.png"));
+        // A bare file name goes to the working folder.
+        Art.SavePng(square, "square.png");
+        Assert.True(File.Exists("square.png"));
         Texture2D t = Art.Texture("kit/square.png");
         Assert.Equal(square.GetPixels(), t.GetPixels());
         Assert.Same(t, Art.Texture("kit/square.png"));

@@ -47,7 +47,7 @@ namespace Host
                 Console.WriteLine("> " + line);
                 string[] words = Regex.Matches(line, "\"[^\"]*\"|\\S+").Select(m => m.Value.Trim('"')).ToArray();
                 try { Run(words[0], words.Skip(1).ToArray()); }
-                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is IOException)
+                catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException || e is ArgumentException || e is IOException)
                 {
                     Console.WriteLine("bad command: " + line + " (" + e.Message + ")");
                 }
@@ -146,7 +146,8 @@ namespace Host
         {
             RectTransform[] cards = Cards();
             if (cards.Length == 0) { Console.WriteLine("click: no cards on screen"); return; }
-            Mouse.current.position.Set(cards[Math.Min(n, cards.Length) - 1].position);
+            if (n < 1 || n > cards.Length) { Console.WriteLine("click: no card " + n + " of " + cards.Length); return; }
+            Mouse.current.position.Set(cards[n - 1].position);
             Press(Mouse.current.leftButton);
         }
 

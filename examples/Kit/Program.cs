@@ -11,7 +11,9 @@ namespace KitExample
     {
         private static int Main(string[] args)
         {
-            if (args.Length != 4)
+            // A bad colour is a usage mistake too: nothing is written.
+            int rgb = 0;
+            if (args.Length != 4 || !int.TryParse(args[2], NumberStyles.HexNumber, null, out rgb))
             {
                 Console.WriteLine("usage: Kit INSTALL-FOLDER PNG-UNDER-ITS-ASSETS RRGGBB OUTPUT.png");
                 return 2;
@@ -19,7 +21,6 @@ namespace KitExample
             Kit.Init(new AGD.Modding.ModContext("KitExample", args[0]));
             Sprite card = Art.Sprite(args[1]);
             if (card == null) { return 1; }
-            int rgb = int.Parse(args[2], NumberStyles.HexNumber);
             Color tint = new Color(((rgb >> 16) & 0xFF) / 255f, ((rgb >> 8) & 0xFF) / 255f, (rgb & 0xFF) / 255f);
             Sprite tinted = Art.Recolor(card, tint, card.name + "-" + args[2]);
             Art.SavePng(tinted.texture, args[3]);

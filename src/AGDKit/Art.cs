@@ -98,7 +98,7 @@ namespace AGDKit
         /// <summary>Write a readable texture to a PNG.</summary>
         public static void SavePng(Texture2D t, string path)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.WriteAllBytes(path, t.EncodeToPNG());
         }
     }
