@@ -73,6 +73,14 @@ namespace LanlaVex.Tests
                 Assert.Equal(30f, VoteServer.Seconds);
                 ModOptions.Set("LanlaVex", "vote_seconds", "2");
                 Assert.Equal(5f, VoteServer.Seconds);
+
+                // Replays: with every other map seen, the three oldest in history are offered.
+                Engine.Run(15f);
+                int[] others = Enumerable.Range(0, 5).Where(i => i != m.Dm.LevelIdx.Value).ToArray();
+                foreach (int i in others) { VoteServer.Played(i); }
+                m.Round();
+                offered = VoteServer.Current.Maps.Select(i => SessionContentRegistry.AllMaps[i].GetMapId()).ToArray();
+                Assert.Equal(others.Take(3), offered.OrderBy(i => i));
             }
         }
 
@@ -165,6 +173,7 @@ namespace LanlaVex.Tests
                 Engine.Run(8f);
                 Assert.Equal(VoteNet.Random, VoteServer.LastChoice);
                 Assert.NotEqual(current, m.Dm.LevelIdx.Value);
+                Assert.Equal(VoteServer.LastScene, m.Dm.Scene);
                 Assert.Equal(m.Dm.LevelIdx.Value, MapOf(m.Dm.Scene));
 
                 // A tie is drawn among the best only.
