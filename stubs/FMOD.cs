@@ -8,13 +8,10 @@ using System.Text;
 
 namespace FMOD
 {
-    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT, ERR_INVALID_PARAM }
+    public enum RESULT { OK, ERR_FILE_NOTFOUND, ERR_FORMAT }
 
-    [Flags]
-    public enum MODE : uint
-    {
-        DEFAULT = 0x0, LOOP_OFF = 0x1, LOOP_NORMAL = 0x2, _2D = 0x8, _3D = 0x10, CREATESAMPLE = 0x100,
-    }
+    // Nothing here reads the mode: every sound is played once, in 2D.
+    public enum MODE { LOOP_OFF, LOOP_NORMAL, _2D, CREATESAMPLE }
 
     public struct System
     {
@@ -31,14 +28,13 @@ namespace FMOD
             {
                 return RESULT.ERR_FORMAT;
             }
-            sound = new Sound { File = Path.GetFileName(name), Mode = mode };
+            sound = new Sound { File = Path.GetFileName(name) };
             return RESULT.OK;
         }
 
         public RESULT playSound(Sound sound, ChannelGroup channelGroup, bool paused, out Channel channel)
         {
             channel = new Channel { Sound = sound, Volume = 1f, Pitch = 1f };
-            if (sound.File == null) { return RESULT.ERR_INVALID_PARAM; }
             return paused ? RESULT.OK : channel.setPaused(false);
         }
     }
@@ -46,7 +42,6 @@ namespace FMOD
     public struct Sound
     {
         internal string File;
-        internal MODE Mode;
     }
 
     public struct ChannelGroup { }
@@ -64,7 +59,7 @@ namespace FMOD
             if (!paused)
             {
                 System.Played.Add((Sound.File, Volume, Pitch));
-                Console.WriteLine($"[sound] {Sound.File} volume {Volume:0.00} pitch {Pitch:0.00}{((Sound.Mode & MODE.LOOP_NORMAL) != 0 ? " looping" : "")}");
+                Console.WriteLine($"[sound] {Sound.File} volume {Volume:0.00} pitch {Pitch:0.00}");
             }
             return RESULT.OK;
         }

@@ -255,10 +255,10 @@ public sealed class KitTests : IDisposable
         legacy.SetColor("_EmissionColor", glow);
         legacy.EnableKeyword("_EMISSION");
         // The bundle's own copy of a shader the game has.
-        Material unlit = new(new Shader("Universal Render Pipeline/Unlit", "_BaseColor", "_BaseMap"));
+        Material own = new(new Shader("Universal Render Pipeline/Lit", "_BaseColor", "_BaseMap"));
         GameObject crate = new("Crate"), mesh = new("Mesh");
         mesh.transform.SetParent(crate.transform, false);
-        mesh.AddComponent<Renderer>().sharedMaterials = new[] { legacy, unlit };
+        mesh.AddComponent<Renderer>().sharedMaterials = new[] { legacy, own };
         AssetBundle.Build(Kit.Asset("bundles/crates"), crate);
 
         GameObject copy = Bundles.Load("bundles/crates").Prefab("Crate");
@@ -272,8 +272,8 @@ public sealed class KitTests : IDisposable
         Assert.Equal(0.8f, lit.GetFloat("_Smoothness"));
         Assert.Equal(glow, lit.GetColor("_EmissionColor"));
         Assert.True(lit.IsKeywordEnabled("_EMISSION"));
-        Assert.Same(unlit, materials[1]);
-        Assert.Same(Shader.Find("Universal Render Pipeline/Unlit"), unlit.shader);
+        Assert.Same(own, materials[1]);
+        Assert.Same(lit.shader, own.shader);
     }
 
     [Fact]

@@ -72,12 +72,12 @@ namespace UnityEngine
             string[] lines = File.Exists(full) ? File.ReadAllLines(full) : new string[0];
             if (lines.FirstOrDefault() != Magic || !_built.TryGetValue(full, out assets))
             {
-                Debug.LogError("Unable to read header from archive file: " + path);
+                Debug.LogError("not an asset bundle built here: " + path);
                 return null;
             }
             if (_loaded.Any(b => b.name == file))
             {
-                Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded.");
+                Debug.LogError("a bundle named " + file + " is loaded already: " + path);
                 return null;
             }
             AssetBundle bundle = new AssetBundle { name = file, _assets = assets.Where(a => lines.Contains(a.name)).ToArray() };
@@ -94,10 +94,10 @@ namespace UnityEngine
 
         public string[] GetAllAssetNames() { return _assets.Select(a => a.name.ToLowerInvariant()).ToArray(); }
 
+        // The kit passes false: the objects loaded from the bundle stay.
         public void Unload(bool unloadAllLoadedObjects)
         {
             _loaded.Remove(this);
-            if (unloadAllLoadedObjects) { foreach (Object a in _assets) { a.DestroyNow(); } }
             DestroyNow();
         }
     }

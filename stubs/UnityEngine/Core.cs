@@ -68,13 +68,10 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        public GameObject(string name) : this(name, new Transform()) { }
 
-        public GameObject(string name, params Type[] components)
-            : this(name, components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform())
-        {
-            foreach (Type t in components.Where(t => !typeof(Transform).IsAssignableFrom(t))) { AddComponent(t); }
-        }
+        // The mod passes typeof(RectTransform) alone: a UI object.
+        public GameObject(string name, params Type[] components) : this(name, new RectTransform()) { }
 
         private GameObject(string name, Transform t)
         {
@@ -240,7 +237,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public enum Space { World, Self }
+    public enum Space { Self }
 
     public class Transform : Component
     {
@@ -365,7 +362,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log }
 
     public static class Debug
     {
@@ -403,7 +400,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

@@ -8,13 +8,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Trilinear }
     public enum RenderTextureFormat { ARGB32 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
+    public enum RenderTextureReadWrite { sRGB }
+    public enum LightType { Point }
+    public enum LightShadows { None }
 
     public class Texture : Object
     {
@@ -161,7 +161,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, Shader> _game = new[]
         {
             new Shader("Universal Render Pipeline/Lit", "_BaseColor", "_BaseMap", "_Smoothness", "_Metallic", "_EmissionColor", "_BumpMap"),
-            new Shader("Universal Render Pipeline/Unlit", "_BaseColor", "_BaseMap"),
         }.ToDictionary(s => s.name);
 
         internal readonly string[] Properties;

@@ -100,8 +100,6 @@ namespace UnityEngine
         }
 
         private static byte Byte(float f) { return (byte)Math.Round(Mathf.Clamp01(f) * 255f); }
-
-        public override string ToString() { return $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})"; }
     }
 
     public struct Color32

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class RectTransform : Transform
     {
@@ -85,7 +85,7 @@ namespace UnityEngine.UI
 {
     public sealed class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScaleMode { ScaleWithScreenSize }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -94,7 +94,6 @@ namespace UnityEngine.UI
         // Scaling with the screen: between the width's and the height's ratio, in log space.
         internal float Scale()
         {
-            if (uiScaleMode != ScaleMode.ScaleWithScreenSize) { return 1f; }
             double w = Math.Log(Screen.width / referenceResolution.x, 2), h = Math.Log(Screen.height / referenceResolution.y, 2);
             return (float)Math.Pow(2, w + (h - w) * matchWidthOrHeight);
         }
@@ -102,7 +101,7 @@ namespace UnityEngine.UI
 
     public sealed class Image : Behaviour
     {
-        public enum Type { Simple, Sliced }
+        public enum Type { Sliced }
 
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
@@ -119,7 +118,7 @@ namespace TMPro
     using UnityEngine;
 
     public enum TextAlignmentOptions { Center }
-    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextOverflowModes { Ellipsis }
 
     public sealed class TMP_FontAsset : Object { }
 
