@@ -53,10 +53,15 @@ namespace AGDKit
             if (r != null)
             {
                 // Renderer.material gives this renderer its own material instance, so other
-                // objects sharing the material do not pulse.
+                // objects sharing the material do not pulse. OnDestroy frees it.
                 _m = r.material;
                 _m.EnableKeyword("_EMISSION");
             }
+        }
+
+        private void OnDestroy()
+        {
+            if (_m != null) { Destroy(_m); }
         }
 
         private void Update()
