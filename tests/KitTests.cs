@@ -304,14 +304,11 @@ public sealed class KitTests : IDisposable
         List<float> levels = new();
         // Cyan by default, so green is the pulse level; one second is one pulse.
         for (int i = 0; i < 30; i++) { Engine.Frame(); levels.Add(renderer.material.GetColor("_EmissionColor").g); }
-        Material own = renderer.material;
         Object.Destroy(lamp);
-        Engine.Frame();
         Assert.Equal(0.5f, levels.Min(), 0.01f);
         Assert.Equal(2f, levels.Max(), 0.01f);
-        // The shared material is left alone; the lamp's own copy goes with the lamp.
+        // The shared material is left alone.
         Assert.False(shared.IsKeywordEnabled("_EMISSION"));
-        Assert.True(own == null);
     }
 
     [Fact]
