@@ -10,7 +10,7 @@ namespace LanlaVex
     internal static class VoteHud
     {
         public static Ballot Ballot;
-                public static int[] Counts = new int[4];
+        public static int[] Counts = new int[4];
         public static int Voted;
         public static int Expected = 1;
         public static int Mine = -1;
