@@ -13,7 +13,7 @@ namespace AGDKit
         /// <summary>
         /// Covers both instance and static members, public or not.
         /// </summary>
-        private const BindingFlags F = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        private const BindingFlags AnyMember = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         // target type + field name -> resolved FieldInfo (null cached too, so a miss doesn't re-search).
         private static readonly Dictionary<KeyValuePair<Type, string>, FieldInfo> FieldCache =
@@ -31,9 +31,8 @@ namespace AGDKit
             }
             // Walks up from the type with DeclaredOnly, so private fields of base classes are
             // found too; the nearest declaration wins.
-            for (Type t = type; t != null && f == null; f = t.GetField(name, BindingFlags.Public
-                    | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static
-                    | BindingFlags.DeclaredOnly), t = t.BaseType)
+            for (Type t = type; t != null && f == null; f = t.GetField(name, AnyMember | BindingFlags.DeclaredOnly),
+                    t = t.BaseType)
             {
             }
             FieldCache[key] = f;
@@ -76,7 +75,7 @@ namespace AGDKit
             {
                 // Matched by name and argument count only, not by parameter types. The first match
                 // in the nearest type is called.
-                MethodInfo m = t.GetMethods(F | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
+                MethodInfo m = t.GetMethods(AnyMember | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
                 if (m != null) { return m.Invoke(o, args); }
             }
             // Thrown only when no type in the chain has a match. A null object throws earlier, on

@@ -243,7 +243,7 @@ namespace LanlaVex
         // found, so a player who leaves keeps its name on the board.
         static List<Voter> Voters()
         {
-            var b = SessionManager.Instance;
+            var sm = SessionManager.Instance;
             var list = new List<Voter>();
             foreach (var kv in _votes)
             {
@@ -253,7 +253,7 @@ namespace LanlaVex
                 else
                 {
                     NetworkConnection who = null;
-                    if (b != null && b.serverPlayers != null) foreach (var p in b.serverPlayers)
+                    if (sm != null && sm.serverPlayers != null) foreach (var p in sm.serverPlayers)
                             if (p != null && p.Owner != null && p.Owner.ClientId == kv.Key) { who = p.Owner;
                                 try { v.Name = p.DisplayNameWithoutTitle ?? ""; } catch (Exception) { v.Name = ""; } break; }
                     v.SteamId = who != null ? SteamIdOf(who) : 0;

@@ -170,14 +170,14 @@ namespace LanlaVex
                         // Row y is read from source row H-1-y. For H=32, row 0 comes from row 31.
                         int src = ((H - 1 - y) * W + x) * 4;
                         int dst = (y * W + x) * 4;
-                        float despill = UnityEngine.Mathf.Sqrt((x + .5f - cx) * (x + .5f - cx) + (y + .5f - H / 2f) * (y + .5f - H / 2f));
+                        float distance = UnityEngine.Mathf.Sqrt((x + .5f - cx) * (x + .5f - cx) + (y + .5f - H / 2f) * (y + .5f - H / 2f));
                         flipped[dst + 0] = raw[src + 0];
                         flipped[dst + 1] = raw[src + 1];
                         flipped[dst + 2] = raw[src + 2];
                         // Alpha is scaled by the distance from the centre against a radius of W/2,
                         // with a one-pixel soft edge. For W=32: distance 15.5 keeps full alpha, 16
                         // halves it, and 16.5 or more clears it.
-                        flipped[dst + 3] = (byte)(raw[src + 3] * UnityEngine.Mathf.Clamp01(cx - despill + 0.5f));
+                        flipped[dst + 3] = (byte)(raw[src + 3] * UnityEngine.Mathf.Clamp01(cx - distance + 0.5f));
                     }
                 }
                 var t = new UnityEngine.Texture2D(W, H, UnityEngine.TextureFormat.RGBA32, false);

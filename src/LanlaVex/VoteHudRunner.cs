@@ -503,29 +503,29 @@ internal class VoteHudRunner : MonoBehaviour
         for (int i = 0; i < 4; i++)
         {
             Card c = _cards[i];
-            bool isRead = i == 3;
-            bool show = isRead || i < maps;
+            bool isRandom = i == 3;
+            bool show = isRandom || i < maps;
             c.Rt.gameObject.SetActive(show);
             if (!show) continue;
 
             // Restores draw order, since the previous winner was moved to the last sibling.
             c.Rt.SetSiblingIndex(i);
-            c.Slot = isRead ? maps : i;
+            c.Slot = isRandom ? maps : i;
             c.Lift = 0f;
             c.LastCount = 0;
             c.PopAt = -99f;
 
             c.Title.text = VoteHud.TitleOf(i).ToUpperInvariant();
-            c.Face.sprite = Sprite(isRead ? "Card-05-No_OutlineBackGround" : "Card-05-No_Outline");
+            c.Face.sprite = Sprite(isRandom ? "Card-05-No_OutlineBackGround" : "Card-05-No_Outline");
             // Cream stands in when the card art is not found.
             c.Face.color = c.Face.sprite != null ? Color.white : Cream;
             // Only the real maps get the framed photo.
-            c.Frame.gameObject.SetActive(!isRead);
-            Sprite icon = isRead ? null : VoteHud.IconOf(i);
+            c.Frame.gameObject.SetActive(!isRandom);
+            Sprite icon = isRandom ? null : VoteHud.IconOf(i);
             c.Photo.sprite = icon;
             c.Photo.color = icon != null ? Color.white : Brown;
             c.Missing.text = icon == null ? "?" : "";
-            c.Desc.rectTransform.anchoredPosition = new Vector2(0, isRead ? -138f : -72f);
+            c.Desc.rectTransform.anchoredPosition = new Vector2(0, isRandom ? -138f : -72f);
         }
     }
 
