@@ -302,7 +302,7 @@ namespace LanlaVex
                 LastScene = m.scenes[_rng.Next(m.scenes.Length)];
                 shown = Current.Titles[win];
             }
-            else if (win == 3 && _randomPool.Count > 0)
+            else if (win == VoteNet.Random && _randomPool.Count > 0)
             {
                 var m = _randomPool[_rng.Next(_randomPool.Count)];
                 LastScene = m.scenes[_rng.Next(m.scenes.Length)];

@@ -96,7 +96,7 @@ namespace LanlaVex
             if (Ballot == null || Winner >= 0) return;
             // Choice 3 is the Random pick. It is accepted even when the ballot has three maps or
             // fewer, so it is range-checked apart from the map indices.
-            if (choice != 3 && (choice < 0 || choice >= Ballot.Maps.Length)) return;
+            if (choice != VoteNet.Random && (choice < 0 || choice >= Ballot.Maps.Length)) return;
             Mine = choice;
             VoteNet.SendVote(Ballot.Serial, choice);
         }
@@ -104,7 +104,7 @@ namespace LanlaVex
         public static string TitleOf(int choice)
         {
             if (Ballot == null) return "";
-            if (choice == 3) return "Random";
+            if (choice == VoteNet.Random) return "Random";
             if (choice < 0 || choice >= Ballot.Maps.Length) return "";
             var maps = AGD.Modding.SessionContentRegistry.AllMaps;
             int idx = Ballot.Maps[choice];

@@ -484,7 +484,7 @@ internal class VoteHudRunner : MonoBehaviour
 
         // Any pick past the last map goes to the fourth card. Its key number is maps + 1, so with
         // two maps both 3 and 4 vote index 3.
-        VoteHud.Vote(pick < VoteHud.Ballot.Maps.Length ? pick : 3);
+        VoteHud.Vote(pick < VoteHud.Ballot.Maps.Length ? pick : VoteNet.Random);
     }
 
     /// <summary>
@@ -503,7 +503,7 @@ internal class VoteHudRunner : MonoBehaviour
         for (int i = 0; i < 4; i++)
         {
             Card c = _cards[i];
-            bool isRandom = i == 3;
+            bool isRandom = i == VoteNet.Random;
             bool show = isRandom || i < maps;
             c.Rt.gameObject.SetActive(show);
             if (!show) continue;

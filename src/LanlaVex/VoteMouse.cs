@@ -94,8 +94,8 @@ namespace LanlaVex
             // Only the frame of the press counts, so holding the button casts one vote.
             if (Hover >= 0 && mouse.leftButton.wasPressedThisFrame)
             {
-                // A card past the last map is the Continue card.
-                VoteHud.Vote(Hover < VoteHud.Ballot.Maps.Length ? Hover : 3);
+                // A card past the last map is the Random card.
+                VoteHud.Vote(Hover < VoteHud.Ballot.Maps.Length ? Hover : VoteNet.Random);
             }
         }
 
