@@ -127,8 +127,8 @@ namespace LanlaVex
         }
     }
 
-    /// Steam avatars. SteamUtils.GetImageRGBA hands back RGBA bottom-up.
-    /// Unity wants it top-down, so flip it, and fade the corners out to a circle.
+    // Steam avatars. SteamUtils.GetImageRGBA hands back RGBA top row first.
+    // Unity wants the bottom row first, so flip it, and fade the corners out to a circle.
     internal static class Avatars
     {
         private static readonly System.Collections.Generic.Dictionary<ulong, UnityEngine.Sprite> _sprites =

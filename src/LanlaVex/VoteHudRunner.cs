@@ -617,7 +617,7 @@ internal class VoteHudRunner : MonoBehaviour
         Img(c.Frame, null, Brown);
         c.Photo = Img(Rect("Photo", c.Frame, Mid, Mid, new Vector2(282, 158)), null, Color.white);
         c.Photo.preserveAspect = true;
-        c.Missing = Text(c.Photo.transform as RectTransform, _title, 90, Vector2.zero, Gold, 244);
+        c.Missing = Text(c.Photo.rectTransform, _title, 90, Vector2.zero, Gold, 244);
 
         c.Desc = Text(c.Rt, _body, 32, new Vector2(0, -72f), Ink, 300);
 

@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 
 namespace LanlaVex
 {
-    // <summary>The card under the cursor while voting, and a click to cast it. The pointer has to be on.</summary>
+    /// <summary>The card under the cursor while voting, and a click to cast it. The pointer has to be on.</summary>
     public class VoteMouse : MonoBehaviour
     {
         /// <summary>

@@ -55,10 +55,9 @@ namespace LanlaVex
 
         private static void Play(string name, float volume, float pitch)
         {
-            string path = Path(name);
             try
             {
-                Sfx.Play2D(path, volume, pitch);
+                Sfx.Play2D(Path(name), volume, pitch);
             }
             catch (Exception e)
             {
