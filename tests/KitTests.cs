@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 
 namespace LanlaVex.Tests;
 
-// The kit's jobs K1..K7 through its public calls.
+// The kit through its public calls.
 public sealed class KitTests : IDisposable
 {
     private readonly string _temp = Directory.CreateTempSubdirectory("KitTests").FullName;

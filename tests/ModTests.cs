@@ -23,7 +23,6 @@ namespace LanlaVex.Tests
             return SessionContentRegistry.AllMaps.First(m => m.scenes.Contains(scene)).GetMapId();
         }
 
-        // J1
         [Fact]
         public void LoadHooksLoadingAndUnloadPutsItBack()
         {
@@ -48,7 +47,6 @@ namespace LanlaVex.Tests
             }
         }
 
-        // J2
         [Fact]
         public void RoundEndOpensABallotOfUnplayedMapsAndHoldsLoading()
         {
@@ -113,7 +111,6 @@ namespace LanlaVex.Tests
             }
         }
 
-        // J3
         [Fact]
         public void VotesChooseTheNextMapTheGameLoads()
         {
@@ -194,7 +191,6 @@ namespace LanlaVex.Tests
             }
         }
 
-        // J6
         [Fact]
         public void BallotTallyAndResultCrossTheWireFieldForField()
         {

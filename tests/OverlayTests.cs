@@ -10,7 +10,6 @@ namespace LanlaVex.Tests
 {
     public class OverlayTests
     {
-        // J4
         [Fact]
         public void OverlayShowsCardsCountsChipsAndResultWithSounds()
         {
@@ -73,7 +72,6 @@ namespace LanlaVex.Tests
             }
         }
 
-        // J5
         [Fact]
         public void KeysPadAndMouseCastVotesWhileTheCursorIsFree()
         {
